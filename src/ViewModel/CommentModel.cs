@@ -1,6 +1,4 @@
 using System.Windows;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 
 namespace PriveRix.ViewModel
 {
