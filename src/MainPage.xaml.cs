@@ -52,13 +52,15 @@ namespace PriveRix
         // 显示详情
         private void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Setting the selection while it is already empty also fires SelectionChanged; the
-            // count check stops that event from navigating.
+            // Clearing the selection below also fires SelectionChanged; the count check stops
+            // that event from navigating.
             if (MainList.SelectedItems.Count != 0)
             {
                 // Passes the position in FeedItems, so DetailsView depends on FeedItems keeping
                 // the same order until it loads.
                 NavigationService.Navigate(new Uri("/DetailsView.xaml?item="+ MainList.SelectedIndex, UriKind.Relative));
+                // Cleared so that tapping the same row again, after coming back, selects it anew.
+                MainList.SelectedIndex = -1;
             }
         }
 
@@ -141,8 +143,8 @@ namespace PriveRix
                 GroupCollection matchProps =
                     System.Text.RegularExpressions.Regex.Match(item_html,
                     "<img src=\"(.*?)\" alt=\"(.*?)\" class=\"thumImg\">").Groups;
-                // The pattern has two capture groups, so Groups.Count is always 3 even when
-                // nothing matched; an unmatched node then yields empty URL and details.
+                // An unmatched node gives Match.Empty, whose Groups.Count is 1, so it is passed
+                // over; a match has the whole match and the two capture groups.
                 if (matchProps.Count == 3)
                 {
                     //**获取优惠券详情
@@ -238,6 +240,7 @@ namespace PriveRix
             {
                 BitmapImage _bImage = new BitmapImage();
                 _bImage.SetSource(_Stream);
+                _Stream.Close();
 
                 // Uses the index saved when the request started; a reparse in between can point it
                 // at another item or past the end.

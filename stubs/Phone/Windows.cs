@@ -268,12 +268,13 @@ namespace System.Windows.Controls
             }
         }
 
-        // A tap sets it.
+        // A tap sets it; as on the phone, SelectionChanged is raised only when the selection changes.
         public int SelectedIndex
         {
             get => selectedIndex;
             set
             {
+                if (value == selectedIndex) return;
                 selectedIndex = value;
                 SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
             }

@@ -138,6 +138,9 @@ namespace PriveRix.Tests
         {
             Start();
             site.Stop();
+            // A link in the coupons' div that wraps no coupon picture is not listed.
+            var settings = IsolatedStorageSettings.ApplicationSettings;
+            settings["HTML"] = ((string)settings["HTML"]).Replace("<div><div>\n", "<div><div>\n<a href=\"#\">更多</a>\n");
             var list = List(Start());
             Assert.Equal(Pictures.Length, list.Rows.Count);
             for (int row = 0; row < list.Rows.Count; row++)
@@ -170,6 +173,9 @@ namespace PriveRix.Tests
             Tap(details, "返回");
             Assert.Same(page, app.RootFrame.Content);
             Assert.Equal(Pictures.Length, List(page).Rows.Count);
+            List(page).SelectedIndex = 1;
+            Dispatcher.Run();
+            Assert.IsType<DetailsView>(app.RootFrame.Content);
         }
 
         [Fact]
