@@ -11,7 +11,6 @@ using HtmlAgilityPack;
 using System.Windows.Media.Imaging;
 using System.IO.IsolatedStorage;
 using System.IO;
-using System.Windows.Threading;
 
 using PriveRix.ViewModel;
 
@@ -82,15 +81,13 @@ namespace PriveRix
         //获取主页内容
         public void GetItems(bool isRefresh)
         {
-            progressBar_MainList.Visibility = System.Windows.Visibility.Visible;
+            progressBar_MainList.Visibility = Visibility.Visible;
 
-            string html;
             // A refresh skips the cache and always downloads; otherwise the network is used only
             // when no "HTML" setting exists.
             if (!isRefresh && IsolatedStorageSettings.ApplicationSettings.Contains("HTML"))
             {
-                html = IsolatedStorageSettings.ApplicationSettings["HTML"] as string;
-                ParseHTML(html);
+                ParseHTML(IsolatedStorageSettings.ApplicationSettings["HTML"] as string);
             }
             else
             {
@@ -141,17 +138,16 @@ namespace PriveRix
                 var item_html = node.OuterHtml;
                 //**正则匹配
                 GroupCollection matchProps =
-                    System.Text.RegularExpressions.Regex.Match(item_html,
+                    Regex.Match(item_html,
                     "<img src=\"(.*?)\" alt=\"(.*?)\" class=\"thumImg\">").Groups;
                 // An unmatched node gives Match.Empty, whose Groups.Count is 1, so it is passed
                 // over; a match has the whole match and the two capture groups.
                 if (matchProps.Count == 3)
                 {
                     //**获取优惠券详情
-                    var tempDetails = matchProps[2].ToString().Trim().Replace('+', '\n');
                     // The full-width comma and '+' both become line breaks, so a description such
                     // as "A+B，C" shows as three lines.
-                    var itemDetails = tempDetails.Replace('，', '\n');
+                    var itemDetails = matchProps[2].ToString().Trim().Replace('+', '\n').Replace('，', '\n');
                     //**获取图像Url地址
                     string itemUrl = matchProps[1].ToString().Trim();
                     //**根据Url获取图像文件名称
@@ -217,15 +213,14 @@ namespace PriveRix
             client.OpenReadCompleted += new OpenReadCompletedEventHandler(Client_OpenReadCompleted);
         }
 
-        //DowmLoad Completed Event
+        //Download Completed Event
         private void Client_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
             try
             {
-                Dispatcher d = this.Dispatcher;
                 // Reading e.Result here throws when the download failed, which the catch handles;
                 // BeginInvoke moves the bitmap work to the UI thread.
-                d.BeginInvoke(new ShowDownloadCompleted(this.OpenReadCompleted), new Object[] { e.Result, (int)e.UserState });
+                Dispatcher.BeginInvoke(new ShowDownloadCompleted(this.OpenReadCompleted), new Object[] { e.Result, (int)e.UserState });
             }
             catch
             {
@@ -233,8 +228,8 @@ namespace PriveRix
             }
         }
 
-        private delegate void ShowDownloadCompleted(System.IO.Stream _Stream, int _index);
-        private void OpenReadCompleted(System.IO.Stream _Stream, int _index)
+        private delegate void ShowDownloadCompleted(Stream _Stream, int _index);
+        private void OpenReadCompleted(Stream _Stream, int _index)
         {
             if (!_Stream.Equals(null))
             {
