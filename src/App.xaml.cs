@@ -54,8 +54,8 @@ namespace PriveRix
         /// Deactivation and closing both wipe every saved setting, including the cached "HTML"
         /// page, so the next cold start always downloads again.
         /// </summary>
-        private void Application_Deactivated(object sender, DeactivatedEventArgs e) { SaveList(); }
-        private void Application_Closing(object sender, ClosingEventArgs e) { SaveList(); }
+        private void Application_Deactivated(object sender, DeactivatedEventArgs e) { ClearSettings(); }
+        private void Application_Closing(object sender, ClosingEventArgs e) { ClearSettings(); }
 
         // ナビゲーション障害が発生すると code を実行します
         void RootFrame_NavigationFailed(object sender, NavigationFailedEventArgs e)
@@ -109,7 +109,7 @@ namespace PriveRix
             RootFrame.Navigated -= CompleteInitializePhoneApplication;
         }
 
-        private void SaveList()
+        private void ClearSettings()
         {
             // Clears all keys in ApplicationSettings, not only the ones this class wrote; Save
             // then persists the empty store to isolated storage.
